@@ -241,7 +241,7 @@ namespace RealAirglow
             // The meter is shared by both hooks, but only the active hook reaches this call each
             // frame.
             addon.Meter.Measure(posKm, rays, radiusKm, sunDir, addon.Model.Lower.TopKm, Time.unscaledDeltaTime);
-            var exposure = options.Exposure == ExposureMode.Automatic
+            var exposure = options.Exposure == ExposureMode.Auto
                 ? Core.AutoExposure.Scale(addon.Meter.AverageLuminance, Core.CameraExposure.IssD4)
                 : Core.CameraExposure.IssD4.Scale;
             addon.CurrentExposure = exposure;
