@@ -11,6 +11,11 @@ public static class Game
     public const float FrameSeconds = 1f / 30;
     public const double EarthRadius = 6371000;
 
+    public static void Frames(int count = 1)
+    {
+        for (var i = 0; i < count; i++) Host.RunFrame(FrameSeconds);
+    }
+
     // A night over Earth: the cameras 400 km up, looking 17.5 degrees down so the view's
     // centre grazes the limb near 85 km. Returns the GameObject that holds the add-on.
     public static GameObject Start(bool flight)

@@ -22,12 +22,11 @@ static class Program
             return 2;
         }
         var addon = Game.Start(scene == "flight");
-        Host.RunFrame(Game.FrameSeconds);
+        Game.Frames();
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            var frames = Act(line.Trim());
-            for (var i = 0; i < frames; i++) Host.RunFrame(Game.FrameSeconds);
+            Game.Frames(Act(line.Trim()));
             Host.HeldKeys.Clear();
         }
         UnityEngine.Object.Destroy(addon);
@@ -40,7 +39,6 @@ static class Program
         var words = line.Split(' ', 3);
         var arg = line.Substring(words[0].Length).Trim();
         var number = 0;
-        var value = 0f;
         var numbered = words.Length > 1 && int.TryParse(words[1], out number);
         var button = ApplicationLauncher.Instance?.Buttons.FirstOrDefault();
         switch (words[0])
@@ -63,7 +61,7 @@ static class Program
             case "type" when numbered && words.Length > 2:
                 Host.Type(number, words[2]);
                 break;
-            case "slide" when numbered && words.Length > 2 && Num(words[2], out value):
+            case "slide" when numbered && words.Length > 2 && Num(words[2], out var value):
                 Host.Slide(number, value);
                 break;
             case "mouse" when words.Length > 2 && Num(words[1], out var x) && Num(words[2], out var y):

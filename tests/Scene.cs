@@ -47,10 +47,7 @@ namespace RealAirglow.Tests
             return holder;
         }
 
-        public static void Frames(int count = 1)
-        {
-            for (var i = 0; i < count; i++) Host.RunFrame(Game.FrameSeconds);
-        }
+        public static void Frames(int count = 1) => Game.Frames(count);
 
         public static RealAirglowAddon Addon => RealAirglowAddon.Instance;
 
