@@ -38,6 +38,8 @@ namespace UnityEngine
             return screen.Count;
         }
 
+        internal static void Rename(int number, string line) => screen[number - 1] = $"{number,3} {line}";
+
         internal static bool Clicked(int number, string text)
         {
             if (number != clickNumber && (clickText == null || text.Trim() != clickText)) return false;
@@ -86,9 +88,14 @@ namespace UnityEngine
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text,
             params GUILayoutOption[] options)
         {
-            Host.Show("window " + text);
+            // As the engine's layout does, the rect grows to fit what the window drew: one line
+            // of 20 px for each line of the listing, its title included.
+            int first = Host.Show("");
             func(id);
-            return screenRect;
+            var r = screenRect;
+            r.height = System.Math.Max(r.height, 20 * (Host.Screen.Count - first + 1));
+            Host.Rename(first, $"window {text} at {r.x}, {r.y}, {r.width} x {r.height}");
+            return r;
         }
 
         public static void Label(string text, params GUILayoutOption[] options) => Host.Show("label " + text);

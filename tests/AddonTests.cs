@@ -102,7 +102,7 @@ namespace RealAirglow.Tests
         {
             Scene.Start();
             Scene.OpenSettings();
-            Assert.EndsWith("window RealAirglow", Host.Screen[0]);
+            Assert.Contains("window RealAirglow at 260, 120, 420 x", Host.Screen[0]);
             Host.HeldKeys.Add(KeyCode.RightAlt);
             Host.PressedKeys.Add(KeyCode.G);
             Scene.Frames();
@@ -208,13 +208,15 @@ namespace RealAirglow.Tests
         {
             Scene.Start();
             Scene.OpenSettings();
-            Host.Mouse = new Vector2(300, 125);
+            Host.Mouse = new Vector2(400, 300);
             Scene.Frames();
             Assert.Equal(ControlTypes.ALLBUTCAMERAS, InputLockManager.Locks["RealAirglowWindowLock"]);
-            Host.Mouse = new Vector2(10, 10);
+            Host.Mouse = new Vector2(900, 300);
             Scene.Frames();
             Assert.Empty(InputLockManager.Locks);
-            Host.Mouse = new Vector2(300, 125);
+            Scene.Click("Debug…");
+            Assert.Single(InputLockManager.Locks);
+            Host.Mouse = new Vector2(400, 300);
             Scene.Frames();
             Host.Reset();
             Assert.Empty(InputLockManager.Locks);
