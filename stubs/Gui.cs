@@ -34,7 +34,8 @@ namespace UnityEngine
 
         internal static int Show(string line)
         {
-            screen.Add($"{screen.Count + 1,3} {line}");
+            screen.Add(null);
+            Rename(screen.Count, line);
             return screen.Count;
         }
 
