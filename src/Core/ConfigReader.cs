@@ -59,7 +59,7 @@ namespace RealAirglow.Core
         {
             var body = new BodyAirglow
             {
-                Body = node.GetValue("body") ?? "Earth",
+                Body = Strip(node.GetValue("body")) ?? "Earth",
                 F107Reference = Num(node, "f107Reference", 100.0),
             };
             // Checked separately so that DefaultMaster stays null when the key is absent. The
@@ -86,9 +86,9 @@ namespace RealAirglow.Core
             {
                 var layer = new LayerDef
                 {
-                    Name = ln.GetValue("name") ?? "",
-                    Group = ln.GetValue("group") ?? "",
-                    Enabled = !string.Equals(ln.GetValue("enabled"), "False", StringComparison.OrdinalIgnoreCase),
+                    Name = Strip(ln.GetValue("name")) ?? "",
+                    Group = Strip(ln.GetValue("group")) ?? "",
+                    Enabled = !string.Equals(Strip(ln.GetValue("enabled")), "False", StringComparison.OrdinalIgnoreCase),
                     PeakKm = Num(ln, "peak_km", 0),
                     HwhmLowKm = Num(ln, "hwhmLow_km", 1),
                     HwhmHighKm = Num(ln, "hwhmHigh_km", 1),
