@@ -81,8 +81,9 @@ namespace RealAirglow
 			m.SetFloat("_Exposure", (float)exposure);
 			m.SetFloat("_GammaSpace", gammaSpace ? 1 : 0);
 			m.SetVector("_Outshine", new Vector4((float)AutoExposure.MeteredLuminance(CameraExposure.IssD4),
-				(float)AutoExposure.SunlitSurfaceLuminance(1.0), 108000, 10));
-			m.SetVector("_TwilightFit", new Vector4(11.84f, 1.518f, -0.057f, 95f));
+				(float)AutoExposure.SunlitSurfaceLuminance(1.0), (float)AutoExposure.MagZeroLuminance, 10));
+			m.SetVector("_TwilightFit", new Vector4((float)AutoExposure.TwilightM0, (float)AutoExposure.TwilightM1,
+				(float)AutoExposure.TwilightM2, (float)AutoExposure.TwilightZMin));
 			SetKeyword(m, "MODE_CAMERA", mode == SpectralMode.Camera);
 			SetKeyword(m, "MODE_EYE", mode == SpectralMode.Eye);
 			SetKeyword(m, "MODE_SCIENCE", mode == SpectralMode.Science);

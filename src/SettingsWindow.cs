@@ -118,8 +118,8 @@ namespace RealAirglow
 		// under 2 %. Steps are chosen from the new value's decade so a slider move
 		// applies once instead of oscillating.
 		const float SliderOff = 0.02f;
-		const double MasterMin = 1e-3, MasterMax = 3.0;
-		const double LayerMin = 0.01, LayerMax = 100.0;
+		const double MasterMin = 1e-3, MasterMax = DisplayControls.MaxMultiplier;
+		const double LayerMin = 0.01, LayerMax = DisplayControls.MaxLayerMultiplier;
 
 		/// <summary>
 		/// Worked example for master (min 1e-3, max 3): v = 0.03 gives ln(30)/ln(3000) = 0.425, so

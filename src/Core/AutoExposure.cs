@@ -86,7 +86,7 @@ namespace RealAirglow.Core
 
         /// <summary>Leuchtdichte einer sonnenbeschienenen Lambert-Fläche in cd/m².</summary>
         public static double SunlitSurfaceLuminance(double cosSunZenith)
-            => 39043.86 * System.Math.Max(cosSunZenith, 0.0) / System.Math.PI;
+            => SolarIlluminance * Albedo * System.Math.Max(cosSunZenith, 0.0) / System.Math.PI;
 
         /// <summary>Luminanz entlang eines Strahls: Oberfläche, wenn getroffen,
         /// sonst Himmel innerhalb der Atmosphäre, darüber 0.</summary>
@@ -123,8 +123,8 @@ namespace RealAirglow.Core
         {
             double metered = MeteredLuminance(nightPreset);
             // The max with the metered value caps the scale at the preset's level in dark scenes.
-            // 8.125 equals Q·K, so at that floor this matches the preset's CameraExposure.Scale.
-            return 8.125 / (78.0 * System.Math.Max(averageLuminance, metered));
+            // At that floor, Q·K / (78·metered) equals the preset's CameraExposure.Scale.
+            return CameraExposure.Q * MeterK / (78.0 * System.Math.Max(averageLuminance, metered));
         }
     }
 }

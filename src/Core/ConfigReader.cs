@@ -65,7 +65,7 @@ namespace RealAirglow.Core
             // Checked separately so that DefaultMaster stays null when the key is absent. The
             // fallback only applies when the key exists but does not parse.
             if (node.GetValue("defaultMasterIntensity") != null)
-                body.DefaultMaster = Num(node, "defaultMasterIntensity", 0.015);
+                body.DefaultMaster = Num(node, "defaultMasterIntensity", DisplayControls.DefaultMaster);
             body.ExtinctionBinsNm = Vec(node, "extinctionBins_nm", -1);
 
             // Only the first LOWER_ATMOSPHERE block is read; without one, the Lower defaults stay
