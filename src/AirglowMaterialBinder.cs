@@ -95,12 +95,12 @@ namespace RealAirglow
 		{
 			m.SetVector("_CamPosKm", new Vector4((float)v.CamPosKm.x, (float)v.CamPosKm.y,
 				(float)v.CamPosKm.z, 0));
-			m.SetVector("_CamForward", (Vector4)v.CamForward);
+			m.SetVector("_CamForward", v.CamForward);
 			m.SetVectorArray("_FrustumRays", new[] {(Vector4)v.FrustumRays[0],
 				(Vector4)v.FrustumRays[1], (Vector4)v.FrustumRays[2], (Vector4)v.FrustumRays[3]});
 			m.SetFloat("_WorldUnitKm", v.WorldUnitKm);
 			m.SetFloat("_RadiusKm", (float)radiusKm);
-			m.SetVector("_SunDir", (Vector4)v.SunDir);
+			m.SetVector("_SunDir", v.SunDir);
 			SetKeyword(m, "USE_DEPTH", useDepth);
 		}
 

@@ -66,7 +66,7 @@ namespace RealAirglow
 				() => SetSettings(true), () => SetSettings(false), null, null, null, null,
 				ApplicationLauncher.AppScenes.FLIGHT | ApplicationLauncher.AppScenes.MAPVIEW
 					| ApplicationLauncher.AppScenes.TRACKSTATION,
-				icon != null ? (Texture)icon : Texture2D.whiteTexture);
+				icon != null ? icon : Texture2D.whiteTexture);
 		}
 
 		void SetSettings(bool on) { showSettings = on; if (!on) showDebug = false; }
@@ -94,11 +94,9 @@ namespace RealAirglow
 		void OnGUI() {
 			if (addon == null || addon.Controls == null) return;
 			if (showSettings)
-				settingsRect = GUILayout.Window(SettingsId, settingsRect, DrawSettings,
-					"RealAirglow", System.Array.Empty<GUILayoutOption>());
+				settingsRect = GUILayout.Window(SettingsId, settingsRect, DrawSettings, "RealAirglow");
 			if (showSettings && showDebug)
-				debugRect = GUILayout.Window(DebugId, debugRect, DrawDebug,
-					"RealAirglow debug", System.Array.Empty<GUILayoutOption>());
+				debugRect = GUILayout.Window(DebugId, debugRect, DrawDebug, "RealAirglow debug");
 			// While the mouse is over either window, vessel input is locked so clicks and keys do
 			// not leak into flight. The lock is only set or removed on a change of state, so the
 			// same id is never stacked.
