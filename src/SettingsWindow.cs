@@ -198,7 +198,7 @@ namespace RealAirglow
 			GUILayout.BeginHorizontal();
 			for (int i = 0; i < DisplayControls.Presets.Length; i++) {
 				var p = DisplayControls.Presets[i];
-				if (GUILayout.Button(p.Item1 + " (" + Percent(p.Item2) + "%)")) {
+				if (GUILayout.Button(p.Name + " (" + Percent(p.Master) + "%)")) {
 					c.ApplyPreset(i);
 					masterText = Percent(c.MasterTarget);
 					MarkDirty();
