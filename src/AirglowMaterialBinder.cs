@@ -33,10 +33,10 @@ namespace RealAirglow
 				// This is the column of the unnormalised two-half-Gaussian profile, the same norm
 				// LayerDef.Profile uses. Dividing by it turns a column intensity into a peak
 				// emission. For example, both HWHM = 4 km gives 1.0645 × 8 = 8.52 km.
-				double nAtCentre = 0.5 * Math.Sqrt(Math.PI / Math.Log(2))
+				double norm = 0.5 * Math.Sqrt(Math.PI / Math.Log(2))
 					* (layer.HwhmLowKm + layer.HwhmHighKm);
 				double amp = layer.Enabled
-					? layer.IntensityAt(f107, body.F107Reference) * displayScale(layer.Group) / nAtCentre
+					? layer.IntensityAt(f107, body.F107Reference) * displayScale(layer.Group) / norm
 					: 0;
 				shape[l] = new Vector4((float)layer.PeakKm, (float)layer.HwhmLowKm,
 					(float)layer.HwhmHighKm, (float)amp);
