@@ -52,9 +52,9 @@ namespace RealAirglow
                 var near = all.FirstOrDefault(c => c.name == "Camera 01");
                 // Camera 01 is preferred as the local view camera, and Camera 00 is the fallback
                 // when Camera 01 is absent.
-                var far = near != null ? near : all.FirstOrDefault(c => c.name == "Camera 00");
+                var localCam = near != null ? near : all.FirstOrDefault(c => c.name == "Camera 00");
                 scaledHook = Rehook(scaledHook, scaledCam, true);
-                localHook = Rehook(localHook, far, false);
+                localHook = Rehook(localHook, localCam, false);
             }
             // Exactly one of the two hooks draws in a frame.
             var localActive = LocalViewWanted && localHook != null;
